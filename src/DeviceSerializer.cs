@@ -90,7 +90,7 @@ namespace Devices
         public IXDEFEN.Devices.IDeviceClass Class {
             get
             {
-                var classGuid = Properties.GetValue<System.Guid?>(IXDEFEN.Devices.PropertyKeys.DEVPKEY_Device_ClassGuid);
+                var classGuid = Properties.Value<System.Guid?>(IXDEFEN.Devices.PropertyKeys.DEVPKEY_Device_ClassGuid);
 
                 if (classGuid == null)
                 {
