@@ -323,10 +323,10 @@ namespace Devices
                     return System.Guid.Parse(propertyElement.Value);
 
                 case "Double":
-                    return double.Parse(propertyElement.Value);
+                    return double.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 case "SByte":
-                    return sbyte.Parse(propertyElement.Value);
+                    return sbyte.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 case "Byte":
                     return byte.Parse(propertyElement.Value);
@@ -335,25 +335,25 @@ namespace Devices
                     return ushort.Parse(propertyElement.Value);
 
                 case "Int16":
-                    return short.Parse(propertyElement.Value);
+                    return short.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 case "UInt32":
                     return uint.Parse(propertyElement.Value);
 
                 case "Int32":
-                    return int.Parse(propertyElement.Value);
+                    return int.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 case "UInt64":
                     return ulong.Parse(propertyElement.Value);
 
                 case "Int64":
-                    return long.Parse(propertyElement.Value);
+                    return long.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 case "Boolean":
                     return bool.Parse(propertyElement.Value);
 
                 case "DateTime":
-                    return System.DateTime.Parse(propertyElement.Value);
+                    return System.DateTime.Parse(propertyElement.Value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 
                 case "Byte[]":
                     return ParseByteArray(propertyElement.Value);

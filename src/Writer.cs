@@ -140,28 +140,29 @@ namespace Devices
                 writer.WriteString(((byte)value).ToString());
             } else if (value.GetType() == typeof(sbyte))
             {
-                writer.WriteString(((sbyte)value).ToString());
+                writer.WriteString(((sbyte)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
             } else if (value.GetType() == typeof(ushort))
             {
                 writer.WriteString(((ushort)value).ToString());
             } else if (value.GetType() == typeof(short))
             {
-                writer.WriteString(((short)value).ToString());
+                writer.WriteString(((short)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
             } else if (value.GetType() == typeof(uint))
             {
                 writer.WriteString(((uint)value).ToString());
             } else if (value.GetType() == typeof(int))
             {
-                writer.WriteString(((int)value).ToString());
+                writer.WriteString(((int)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
             } else if (value.GetType() == typeof(ulong))
             {
                 writer.WriteString(((ulong)value).ToString());
             } else if (value.GetType() == typeof(long))
             {
-                writer.WriteString(((long)value).ToString());
+                writer.WriteString(((long)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
             } else if (value.GetType() == typeof(double))
             {
-                writer.WriteString(((double)value).ToString());
+                // Round-trip form in the invariant culture, so any machine reads back the same value.
+                writer.WriteString(((double)value).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
             } else if (value.GetType() == typeof(string))
             {
                 writer.WriteString((string)value);

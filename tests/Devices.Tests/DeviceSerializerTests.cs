@@ -64,9 +64,9 @@ namespace Devices.Tests
         {
             var values = new object[]
             {
-                "two\r\nlines", System.Guid.NewGuid(), 0.1, (sbyte) -5, (byte) 200, (ushort) 65000, (short) -300,
+                "two\r\nlines", System.Guid.NewGuid(), 1.0 / 3, (sbyte) -5, (byte) 200, (ushort) 65000, (short) -300,
                 4000000000u, -70000, ulong.MaxValue, long.MinValue, true,
-                new System.DateTime(2021, 4, 4, 12, 30, 15, 250), new byte[] { 0x0a, 0xff }, new[] { "a", "b c" }
+                new System.DateTime(2021, 4, 4, 12, 30, 15, 250, System.DateTimeKind.Utc), new byte[] { 0x0a, 0xff }, new[] { "a", "b c" }
             };
             var properties = new MemoryDevices.MemoryProperties();
 
@@ -75,7 +75,13 @@ namespace Devices.Tests
                 properties[new IXDEFEN.Devices.PropertyKey(Category, (uint) index)] = values[index];
             }
 
+            // Saved where the decimal separator is a comma and the minus sign is U+2212, read back
+            // elsewhere.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+
             var loaded = SaveAndLoad(new MemoryDevices.MemoryDevice(properties)).RootDevice.Properties;
+
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
 
             for (var index = 0; index < values.Length; index++)
             {
@@ -84,6 +90,8 @@ namespace Devices.Tests
                 Assert.IsType(values[index].GetType(), value);
                 Assert.Equal(values[index], value);
             }
+
+            Assert.Equal(System.DateTimeKind.Utc, ((System.DateTime) loaded[new IXDEFEN.Devices.PropertyKey(Category, 12)]).Kind);
         }
 
         [Fact]
