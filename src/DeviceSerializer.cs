@@ -100,10 +100,8 @@ namespace Devices
                 // First throws InvalidOperationException if no Class element carries that GUID;
                 // Writer writes a class only when the live provider reported members for it.
                 return new FileDeviceClass(
-                    _element.Document.Root.Element(_namespace + "Classes").Elements(_namespace + "Class").First(cel => {
-                        var value = System.Guid.Parse(cel.Attribute("ClassGuid").Value);
-                        return value == classGuid;
-                    }), _namespace);
+                    _element.Document.Root.Element(_namespace + "Classes").Elements(_namespace + "Class").First(classElement =>
+                        System.Guid.Parse(classElement.Attribute("ClassGuid").Value) == classGuid), _namespace);
             }
         }
 
@@ -246,10 +244,8 @@ namespace Devices
         public IXDEFEN.Devices.IDevice RootDevice {
             get
             {
-                var root = _document.Root;
-
                 return new FileDevice(
-                        root.Element(_namespace + "Devices").Element(_namespace + "Device"),
+                        _document.Root.Element(_namespace + "Devices").Element(_namespace + "Device"),
                         _namespace);
             }
         }
